@@ -226,7 +226,9 @@ public class Jobs
         var panel = (RectTransform)tip.transform.GetChild(0).Find("ToolStacksIcons");
         var cells = panel.gameObject.GetComponentsInChildren<InventoryElement>(false);
         Assert.Equal(40, cells.Length);
-        Assert.Equal(cells[0].transform is RectTransform r0 ? r0.anchoredPosition.x : -1, ((RectTransform)cells[4].transform).anchoredPosition.x);
+        Vector2 At(int i) => ((RectTransform)cells[i].transform).anchoredPosition;
+        Assert.Equal(At(0).y, At(3).y);
+        Assert.Equal(At(0).x, At(4).x);
         Assert.Equal(new[] { 1 }, Enumerable.Range(0, 40).Where(i => cells[i].m_selected.activeSelf));
         Assert.Equal(0, panel.pivot.x);
         Screen.width = 1600;
