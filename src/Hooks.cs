@@ -86,7 +86,7 @@ internal static class Hooks
             }
             // The package was built before Restore, so restoring does not affect the written data.
             // Returning false skips the game's save.
-            zdo.Set(ZDOVars.s_items, package.GetArray());
+            zdo.Set(ZDOVars.s_items, package.GetBase64());
             __instance.m_lastRevision = zdo.DataRevision;
             return false;
         }

@@ -159,6 +159,8 @@ public class ZPackage
         stream.Position = 0;
     }
 
+    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
+
     public void Write(params object[] values)
     {
         foreach (var value in values)
@@ -174,21 +176,21 @@ public class ZPackage
     public T Read<T>() => (T)(object)(typeof(T) == typeof(string) ? reader.ReadString() : typeof(T) == typeof(int) ? reader.ReadInt32()
         : typeof(T) == typeof(float) ? reader.ReadSingle() : reader.ReadBoolean());
 
-    public byte[] GetArray() => stream.ToArray();
+    public string GetBase64() => Convert.ToBase64String(stream.ToArray());
 }
 
 public class ZDO
 {
-    private readonly Dictionary<int, byte[]> arrays = new();
+    private readonly Dictionary<int, string> strings = new();
     public uint DataRevision { get; private set; }
 
-    public void Set(int key, byte[] value)
+    public void Set(int key, string value)
     {
-        arrays[key] = value;
+        strings[key] = value;
         DataRevision++;
     }
 
-    public byte[] GetByteArray(int key) => arrays.TryGetValue(key, out var value) ? value : null;
+    public string GetString(int key, string defaultValue = "") => strings.TryGetValue(key, out var value) ? value : defaultValue;
 }
 
 public static class ZDOVars
@@ -228,7 +230,7 @@ public class Container : MonoBehaviour
         var package = new ZPackage();
         m_inventory.Save(package);
         var zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_items, package.GetArray());
+        zdo.Set(ZDOVars.s_items, package.GetBase64());
         m_lastRevision = zdo.DataRevision;
     }
 
@@ -236,8 +238,8 @@ public class Container : MonoBehaviour
     public bool Load()
     {
         var zdo = m_nview.GetZDO();
-        var data = zdo.GetByteArray(ZDOVars.s_items);
-        if (data == null || zdo.DataRevision == m_lastRevision)
+        var data = zdo.GetString(ZDOVars.s_items);
+        if (data == "" || zdo.DataRevision == m_lastRevision)
             return false;
         m_lastRevision = zdo.DataRevision;
         loading = true;

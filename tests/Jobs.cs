@@ -131,7 +131,7 @@ public class Jobs
     {
         var chest = Full();
         var saved = new Inventory(2, 9);
-        saved.Load(new ZPackage(chest.m_nview.GetZDO().GetByteArray(ZDOVars.s_items)));
+        saved.Load(new ZPackage(chest.m_nview.GetZDO().GetString(ZDOVars.s_items)));
         Assert.Equal(6, saved.m_inventory.Select(i => i.m_gridPos).Distinct().Count());
         Assert.Contains(saved.m_inventory, i => i.m_gridPos.y >= 2);
         Assert.Equal(5, Piles.CountAt(chest.m_inventory, Origin));

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using ToolStacks;
 using Xunit;
@@ -37,7 +38,7 @@ public class Rules
     public void A_failed_load_stops_bypassing_the_piles()
     {
         var chest = Chest();
-        chest.m_nview.GetZDO().Set(ZDOVars.s_items, new byte[] { 1, 0, 0, 0 });
+        chest.m_nview.GetZDO().Set(ZDOVars.s_items, Convert.ToBase64String(new byte[] { 1, 0, 0, 0 }));
         Assert.Throws<EndOfStreamException>(() => chest.Load());
         Assert.False(Piles.Of(chest.m_inventory).Loading);
     }
