@@ -179,7 +179,7 @@ internal static class Gui
         if (item.m_durability <= 0)
         {
             element.m_durability.SetValue(1f);
-            element.m_durability.SetColor(Mathf.Sin(Time.time * 10f) > 0f ? Color.red : new Color(0, 0, 0, 0));
+            element.m_durability.SetColor(Mathf.Sin(Time.time * 10f) > 0f ? Color.red : Color.clear);
         }
         else
         {

@@ -158,6 +158,7 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1);
         public static Color grey => new(0.5f, 0.5f, 0.5f);
         public static Color red => new(1, 0, 0);
+        public static Color clear => new(0, 0, 0, 0);
     }
 
     public static class Mathf
