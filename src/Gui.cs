@@ -110,8 +110,8 @@ internal static class Gui
         var hovered = grid.GetHoveredElement();
         var hoverPos = hovered != null ? grid.GetElementPos(hovered) : new Vector2i(-1, -1);
         List<ItemDrop.ItemData> hoverStack = null;
-        if (hoverPos.x >= 0 && stacks.TryGetValue(hoverPos, out var tops) && tops.Count >= 2)
-            hoverStack = tops;
+        if (hoverPos.x >= 0 && stacks.TryGetValue(hoverPos, out var members) && members.Count >= 2)
+            hoverStack = members;
         if (hoverStack != null)
         {
             Hover(inv, hoverPos, hoverStack.Count);
