@@ -377,11 +377,11 @@ internal static class Hooks
             // A whole stack of a pileable item joins a matching pile when CellOf finds one.
             if (whole && Piles.Pileable(item) && Piles.Room(to))
             {
-                var stack = Piles.CellOf(to, box, item.m_shared.m_name, item);
-                if (stack != null)
+                var pile = Piles.CellOf(to, box, item.m_shared.m_name, item);
+                if (pile != null)
                 {
                     fromInventory.RemoveItem(item);
-                    item.m_gridPos = stack.Value;
+                    item.m_gridPos = pile.Value;
                     to.m_inventory.Add(item);
                     to.Changed(false, false);
                     __result = true;
